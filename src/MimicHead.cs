@@ -270,7 +270,7 @@ namespace IxreVia
 
         // Strips a copied prefab subtree down to meshes + transforms: no scripts, no colliders, no rigidbodies. Repeats until a
         // pass removes nothing, so components that could only go after their dependents are removed too.
-        private static void StripToMeshes(GameObject root)
+        internal static void StripToMeshes(GameObject root)
         {
             for (var pass = 0; pass < 4; pass++)
             {
