@@ -18,4 +18,7 @@ foreach (var type in plugins.GetTypes())
     Console.WriteLine($"[Info   :BepInEx] Loading [{info.Name} {info.Version}]");
     manager.AddComponent(type);
 }
+// What the plug-ins patched, as BepInEx's Harmony logs it.
+foreach (var method in HarmonyLib.Harmony.GetAllPatchedMethods())
+    Console.WriteLine($"[Debug  :HarmonyX] {method.DeclaringType.Name}.{method.Name} patched by {string.Join(", ", HarmonyLib.Harmony.GetPatchInfo(method).Owners)}");
 GameConsole.Run(Console.In);

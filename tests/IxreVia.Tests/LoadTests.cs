@@ -14,6 +14,9 @@ public class LoadTests
         Assert.Matches("removed EnemyHidden\\w* on", output);
         Assert.Contains("Alter Mimic: registered as a tier 2 enemy (1 spawn object(s)).", output);
         Assert.Contains("IxreVia 1.0.0 loaded.", output);
+        foreach (var patched in new[] { "EnemyDirector.PickEnemies", "PhysGrabObject.OverrideTimersTick", "PlayerVoiceChat.Update", "EnemyHealth.Hurt",
+                     "EnemyHealth.HurtRPC", "EnemyHealth.DeathRPC", "HurtCollider.OnEnable", "HurtCollider.OnDisable", "PhysGrabObjectImpactDetector.OnCollisionStay" })
+            Assert.Contains(patched + " patched by IxreVia", output);
         var cfg = File.ReadAllText(Path.Combine(dir, "BepInEx", "config", "IxreVia.cfg"));
         foreach (var key in new[] { "[Debug]", "SoloTesting = false", "Mimic form = Random", "Spawn key = F8", "HunterSpeed = 1.5", "CountdownWords = three|two|one" })
             Assert.Contains(key, cfg);
