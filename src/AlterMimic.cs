@@ -1031,6 +1031,7 @@ namespace IxreVia
         {
             float force = Settings.ShockwaveForce.Value;
             HashSet<PhysGrabObject> pushed = new HashSet<PhysGrabObject>();
+            int moved = 0;
             // This runs on the host only. Each grabbable object is pushed at most once however
             // many of its colliders overlap. The head itself, carts, players, tumbling players,
             // enemies and kinematic bodies are all skipped.
@@ -1054,9 +1055,10 @@ namespace IxreVia
                 // This is an impulse, so heavy objects move less.
                 r.AddForce(away * force, ForceMode.Impulse);
                 r.AddTorque(UnityEngine.Random.insideUnitSphere * force * 0.05f, ForceMode.Impulse);
+                moved++;
             }
             R.Info(string.Format("Alter Mimic: shockwave ({0:0.#} m, force {1:0}): pushed {2} object(s).",
-                                 radius, force, pushed.Count));
+                                 radius, force, moved));
         }
 
         // a head held by this client, with its body script off, is overcharged like a held enemy
