@@ -37,11 +37,11 @@ namespace Photon.Pun
         public void RPC(string methodName, RpcTarget target, params object[] parameters)
         {
             parameters = parameters ?? new object[0];
-            if (target == RpcTarget.Others || target == RpcTarget.OthersBuffered)
-            {
-                Console.WriteLine($"[photon] RPC {methodName}({string.Join(", ", parameters)}) to others");
-                return;
-            }
+            // Others only goes out; All goes out to the others too, and runs here.
+            bool others = target == RpcTarget.Others || target == RpcTarget.OthersBuffered;
+            if (others || target == RpcTarget.All || target == RpcTarget.AllBuffered)
+                Console.WriteLine($"[photon] RPC {methodName}({string.Join(", ", parameters)}) to {(others ? "others" : "all")}");
+            if (others) return;
             foreach (var mb in GetComponents<MonoBehaviour>())
             {
                 var m = mb.GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
