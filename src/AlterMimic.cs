@@ -1207,6 +1207,8 @@ namespace IxreVia
                     catch { }
                     R.Info(string.Format("Alter Mimic: died; despawning (soul orb) at {0}.", at));
                     Send("MimicDeathFxRPC", new object[] { at });
+                    // The enemy comes back with the HP and resistance it had before its disguise.
+                    RestoreHidden();
                     try
                     {
                         parent.Despawn();

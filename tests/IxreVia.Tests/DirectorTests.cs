@@ -26,19 +26,6 @@ public class DirectorTests
     }
 
     [Fact]
-    public void ThePickPrefixLeavesTheCallersListAlone()
-    {
-        Settings.Bind(new BepInEx.Configuration.ConfigFile(System.IO.Path.GetTempFileName(), true));
-        MimicBuilder.Setup = UnityEngine.ScriptableObject.CreateInstance<EnemySetup>();
-        var other = UnityEngine.ScriptableObject.CreateInstance<EnemySetup>();
-        var callers = new List<EnemySetup> { other, MimicBuilder.Setup };
-        var args = new object[] { callers };
-        typeof(MimicPickPatch).GetMethod("Prefix", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args);
-        Assert.Equal(new[] { other }, (List<EnemySetup>)args[0]);
-        Assert.Equal(2, callers.Count);
-    }
-
-    [Fact]
     public void SpawnWithNoLevelPointInReachFallsBackToThreeMetresAhead()
     {
         var output = Host.Run("player You 60 5\nlevel\nkey F8\n");
@@ -64,5 +51,22 @@ public class DirectorTests
         var output = Host.Run("player You 5 5\nlevel\nkey F8\nkey None\nwait 1\n", "[Debug]\nSpawn key = None\n");
         Assert.DoesNotContain("debug spawn", output);
         Assert.DoesNotContain("only works for the host", output);
+    }
+}
+
+[Collection("engine")]
+public class PickPatchTests
+{
+    [Fact]
+    public void ThePickPrefixLeavesTheCallersListAlone()
+    {
+        Settings.Bind(new BepInEx.Configuration.ConfigFile(System.IO.Path.GetTempFileName(), true));
+        MimicBuilder.Setup = UnityEngine.ScriptableObject.CreateInstance<EnemySetup>();
+        var other = UnityEngine.ScriptableObject.CreateInstance<EnemySetup>();
+        var callers = new List<EnemySetup> { other, MimicBuilder.Setup };
+        var args = new object[] { callers };
+        typeof(MimicPickPatch).GetMethod("Prefix", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args);
+        Assert.Equal(new[] { other }, (List<EnemySetup>)args[0]);
+        Assert.Equal(2, callers.Count);
     }
 }
