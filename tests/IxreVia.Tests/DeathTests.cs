@@ -15,23 +15,11 @@ public class DeathTests
 
     private static string Cfg(string form) => $"[Debug]\nLog = true\nMimic form = {form}\n";
 
-    // Each part appears in the output, after the one before.
-    internal static void InOrder(string output, params string[] parts)
-    {
-        int at = 0;
-        foreach (var part in parts)
-        {
-            int i = output.IndexOf(part, at, StringComparison.Ordinal);
-            Assert.True(i >= 0, $"'{part}' is missing after position {at}:\n{output}");
-            at = i + part.Length;
-        }
-    }
-
     [Fact]
     public void AHeadDespawnsAFifthOfASecondAfterDeathWithThePuffAndASoulOrb()
     {
         var output = Host.Run(Start + "wait 11\nvoices\nhit 15 0.2 5 10\nstatus\nwait 0.1\nstatus\nvoices\n", Cfg("Head"));
-        InOrder(output, "appears as their dead head", "Ann: volume 0.00", "[game] enemy Alter Mimic killed",
+        Host.InOrder(output, "appears as their dead head", "Ann: volume 0.00", "[game] enemy Alter Mimic killed",
             "Alter Mimic: spawned, ", // 0.2 s after the hit: dead, still there
             "Alter Mimic: died; despawning (soul orb) at (15.00, 0.18, 5.00).",
             "[photon] RPC MimicDeathFxRPC((15.00, 0.18, 5.00)) to all",
@@ -46,7 +34,7 @@ public class DeathTests
     {
         var output = Host.Run(Start + "wait 15\nvoices\nhit 22.6 1 7.3 100\nwait 0.9\nstatus\nwait 0.2\nstatus\nvoices\nwait 20\nstatus\n",
             Cfg("Semibot"));
-        InOrder(output, "appears as their semibot", "Ann: volume 0.00", "[game] enemy Alter Mimic killed",
+        Host.InOrder(output, "appears as their semibot", "Ann: volume 0.00", "[game] enemy Alter Mimic killed",
             "[game] sound player tumble start", "semibot: Dead: died.",
             "Alter Mimic: spawned, ", // 1.1 s after the hit: still there
             "Alter Mimic: died; despawning", "[game] enemy Alter Mimic despawned", "despawned; Ann can be heard again.",

@@ -18,10 +18,10 @@ public class DiagnosticsTests
         var output = Host.Run(DeathTests.Start + "wait 11\nhit 15 0.2 5 10\nscreen\n", $"[Debug]\nLog = {log}\nMimic form = Head\n");
         Assert.Contains("Alter Mimic: spawned at", output);
         Assert.Equal(log, output.Contains("latched on to Ann (muted)"));
-        if (log) DeathTests.InOrder(output, "Alter Mimic: hit for 10 (1 max, dead False).", "[game] enemy Alter Mimic hurt: 0 HP");
+        if (log) Host.InOrder(output, "Alter Mimic: hit for 10 (1 max, dead False).", "[game] enemy Alter Mimic hurt: 0 HP");
         else Assert.DoesNotContain("hit for", output);
         Assert.Contains("[game] enemy Alter Mimic killed", output);
-        DeathTests.InOrder(output, "screen:\n  nothing special"); // no marker without SoloTesting
+        Host.InOrder(output, "screen:\n  nothing special"); // no marker without SoloTesting
     }
 
     [Fact]
@@ -29,7 +29,7 @@ public class DiagnosticsTests
     {
         var output = Host.Run(DeathTests.Start + "screen\nwait 11\nmove You 20 5\nwait 2\nlook You 15 0.2 5\nwait 3\nscreen\nlook You 30 1.5 8\nscreen\n",
             "[Debug]\nSoloTesting = true\nMimic form = Head\n");
-        DeathTests.InOrder(output, "360x32: \"mimic (roam)  14 m\"", "possessed", "360x32: \"MIMIC HEAD (possessed)  5 m\"");
+        Host.InOrder(output, "360x32: \"mimic (roam)  14 m\"", "possessed", "360x32: \"MIMIC HEAD (possessed)  5 m\"");
         // Behind you, back and to the left: the mirrored point stays left of the centre, on the bottom edge.
         var behind = Regex.Match(output, @"box at \((-?\d+), 1034\) 360x32: ""MIMIC HEAD \(possessed\)  5 m""");
         Assert.True(behind.Success, output);
@@ -40,7 +40,7 @@ public class DiagnosticsTests
     public void TheMarkerShowsTheSemibotsStateAndHp()
     {
         var output = Host.Run(DeathTests.Start + "wait 15\nscreen\nhit 22.6 1 7.3 10\nscreen\n", "[Debug]\nSoloTesting = true\nMimic form = Semibot\n");
-        DeathTests.InOrder(output, "520x32: \"MIMIC SEMIBOT: LookAround  60 HP  3 m\"", "520x32: \"MIMIC SEMIBOT: Tumble  50 HP  3 m\"");
+        Host.InOrder(output, "520x32: \"MIMIC SEMIBOT: LookAround  60 HP  3 m\"", "520x32: \"MIMIC SEMIBOT: Tumble  50 HP  3 m\"");
     }
 
     [Fact]
@@ -48,7 +48,7 @@ public class DiagnosticsTests
     {
         var presses = string.Concat(System.Linq.Enumerable.Repeat("key F7\nwait 0.5\n", 11));
         var output = Host.Run("key F7\nplayer You 7 3\nlevel\n" + presses, "[Debug]\nSemibot test key = F7\n");
-        DeathTests.InOrder(output, "Semibot test: the key only works for the host, in a level.",
+        Host.InOrder(output, "Semibot test: the key only works for the host, in a level.",
             "Semibot test: built a copy of You at (7.00, 0.00, 6.00)", "1 rig(s).",
             "after walk: animator state", "Moving True, Sprinting False", "after sprint:", "Moving True, Sprinting True",
             "after stop:", "Moving False, Sprinting False", "[game] sound player jump", "after jump:", "Jumping True",

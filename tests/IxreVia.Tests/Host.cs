@@ -28,4 +28,16 @@ internal static class Host
         Assert.True(process.WaitForExit(120_000), "the host example did not finish");
         return output.Result + errors.Result;
     }
+
+    // Each part appears in the output, after the one before.
+    internal static void InOrder(string output, params string[] parts)
+    {
+        int at = 0;
+        foreach (var part in parts)
+        {
+            int i = output.IndexOf(part, at, System.StringComparison.Ordinal);
+            Assert.True(i >= 0, $"'{part}' is missing after position {at}:\n{output}");
+            at = i + part.Length;
+        }
+    }
 }

@@ -18,22 +18,11 @@ public class SemibotTests
     // Ann fetches the Statue (C's only valuable) before the mimic comes, and keeps it.
     private const string AnnHoldsStatue = "move Ann 24 4\nwait 2\ngrab Ann Statue\nmove Ann 25 8\n";
 
-    private static void InOrder(string output, params string[] lines)
-    {
-        int at = 0;
-        foreach (var line in lines)
-        {
-            int i = output.IndexOf(line, at, System.StringComparison.Ordinal);
-            Assert.True(i >= 0, $"missing (in order): {line}\n{output}");
-            at = i + line.Length;
-        }
-    }
-
     [Fact]
     public void SemibotWalksUpTalksRoamsAndCarriesAValuableOff()
     {
         var output = Host.Run(Start + "wait 34\nstatus\n", Cfg + "[Semibot]\nBotRoamSeconds = 12\n");
-        InOrder(output, "appears as their semibot", "copied You's body", "Approach: walks up to Ann",
+        Host.InOrder(output, "appears as their semibot", "copied You's body", "Approach: walks up to Ann",
             "[photon] RPC MimicBotStateRPC(", "reached Ann", "Greet:", "semibot: says \"", "[game] TTS (voice 0): \"",
             "[game] words above", "LookAround:", "Plead:", "Roam: roams the room for 12 s",
             "heads for Statue", "[photon] RPC MimicBotGrabRPC(", "grabs Statue", "drops Statue",
@@ -56,7 +45,7 @@ public class SemibotTests
         Assert.True(released > output.IndexOf("Roam:"), output);
         Assert.DoesNotContain("for Statue", output.Substring(0, released));
         Assert.DoesNotContain("grabs Statue;", output.Substring(0, released));
-        InOrder(output, "Ann lets go of Statue", "grabs Statue; carries it", "[game] Ann grabs Statue",
+        Host.InOrder(output, "Ann lets go of Statue", "grabs Statue; carries it", "[game] Ann grabs Statue",
             "a player took Statue", "[photon] RPC MimicBotGrabRPC(-1)");
         var after = output.Substring(output.IndexOf("a player took Statue"));
         Assert.DoesNotContain("heads for Statue", after);
@@ -68,7 +57,7 @@ public class SemibotTests
     {
         // The zone's centre lies east of the body: it is thrown west, into the level.
         var output = Host.Run(Start + "wait 15\nhit 23.1 1 7.28 20\nwait 20\nstatus\n", Cfg);
-        InOrder(output, "semibot: hit by 'Hurt Zone' for 20", "[game] enemy Alter Mimic hurt: 40 HP",
+        Host.InOrder(output, "semibot: hit by 'Hurt Zone' for 20", "[game] enemy Alter Mimic hurt: 40 HP",
             "hurt (40 HP left) while LookAround", "[game] sound player tumble start", "MimicBotTumbleRPC((-5.00, 2.50,",
             "Tumble: knocked into tumble form", "[game] sound player tumble stop", "MimicBotStandRPC(", "stands up after",
             "GunIdle:", "MimicBotGunRPC(True)", "GunDraw: takes out a shotgun", "Shoot: shoots (3 shots",
@@ -90,7 +79,7 @@ public class SemibotTests
         Assert.DoesNotContain("hit by", before);
         Assert.Contains("health 60/60", before);
         // Standing up in GunIdle, the second hit lowers HP without knocking it over again.
-        InOrder(output, "hurt (40 HP left) while LookAround", "Tumble:", "GunIdle:", "hit by 'Hurt Zone' for 10",
+        Host.InOrder(output, "hurt (40 HP left) while LookAround", "Tumble:", "GunIdle:", "hit by 'Hurt Zone' for 10",
             "hurt (30 HP left) while GunIdle", "GunDraw:");
         Assert.Single(Regex.Matches(output, "Tumble:"));
     }
@@ -105,7 +94,7 @@ public class SemibotTests
         var thrown = output.IndexOf("Ann throws Statue");
         Assert.True(thrown > 0, output);
         Assert.DoesNotContain("hit by", output.Substring(0, thrown));
-        InOrder(output, "Ann throws Statue", "semibot: hit by a thrown Statue for 30", "[game] enemy Alter Mimic hurt: 30 HP",
+        Host.InOrder(output, "Ann throws Statue", "semibot: hit by a thrown Statue for 30", "[game] enemy Alter Mimic hurt: 30 HP",
             "Tumble:");
     }
 }
