@@ -373,7 +373,7 @@ namespace UnityEngine
             return l;
         }
 
-        // One physics step: bodies fall, move and rest on what is below them; then OnCollisionStay.
+        // One physics step: bodies fall, move (stopped by walls) and rest on what is below them; then OnCollisionStay.
         internal static void Step(float dt)
         {
             var solids = new List<Collider>();
@@ -394,7 +394,19 @@ namespace UnityEngine
                 if ((k & RigidbodyConstraints.FreezePositionZ) != 0) v.z = 0f;
                 if ((k & RigidbodyConstraints.FreezeRotation) != 0) w = Vector3.zero;
                 var t = rb.transform;
-                t.position += v * dt;
+                var move = v * dt;
+                // Sideways (x, then z) it stops at a static solid it did not already overlap, such as a wall.
+                for (int i = 0; i < 3 && own.Count > 0; i += 2)
+                    foreach (var c in solids)
+                    {
+                        var other = c.attachedRigidbody;
+                        if ((other != null && !other.isKinematic) || own.Contains(c) || Ignored(own, c) || Overlap(before, box[c])) continue;
+                        var shifted = before; shifted.center += new Vector3(move.x, 0f, i == 2 ? move.z : 0f);
+                        if (!Overlap(shifted, box[c])) continue;
+                        move[i] = move[i] > 0f ? box[c].min[i] - before.max[i] : box[c].max[i] - before.min[i];
+                        v[i] = 0f;
+                    }
+                t.position += move;
                 if (w.sqrMagnitude > 1e-8f) t.rotation = Quaternion.AngleAxis(w.magnitude * dt * Mathf.Rad2Deg, w) * t.rotation;
                 if (own.Count > 0)
                 {
@@ -452,6 +464,12 @@ namespace UnityEngine
         {
             foreach (var o in own) if (ignored.Contains(Key(o, c))) return true;
             return false;
+        }
+        // Overlapping by more than a centimetre on every axis: resting or sliding on a face is not.
+        static bool Overlap(Bounds a, Bounds b)
+        {
+            for (int i = 0; i < 3; i++) if (a.min[i] >= b.max[i] - 0.01f || a.max[i] <= b.min[i] + 0.01f) return false;
+            return true;
         }
         static Bounds Combined(List<Collider> cols)
         {

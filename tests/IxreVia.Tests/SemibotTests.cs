@@ -73,7 +73,7 @@ public class SemibotTests
     public void OnlyEnemyDamageInsideTheCapsuleHitsAndOnceFightingAHitOnlyLowersHp()
     {
         var output = Host.Run(Start + "wait 15\nhit 22.61 1 7.28 0\nhit 23.52 1 7.28 20\nwait 0.5\nstatus\n"
-            + "hit 23.1 1 7.28 20\nwait 3.2\nhit 19.6 1 7.32 10\nwait 0.5\n", Cfg);
+            + "hit 23.1 1 7.28 20\nwait 3.2\nhit 20.5 1 7.31 10\nwait 0.5\n", Cfg);
         // No enemy damage, or 0.91 m from the body's axis (radius 0.35 + 0.5): nothing.
         var before = output.Substring(0, output.IndexOf("strikes at (23.10"));
         Assert.DoesNotContain("hit by", before);
