@@ -399,8 +399,7 @@ namespace UnityEngine
                 for (int i = 0; i < 3 && own.Count > 0; i += 2)
                     foreach (var c in solids)
                     {
-                        var other = c.attachedRigidbody;
-                        if ((other != null && !other.isKinematic) || own.Contains(c) || Ignored(own, c) || Overlap(before, box[c])) continue;
+                        if (!StaticOther(own, c) || Overlap(before, box[c])) continue;
                         var shifted = before; shifted.center += new Vector3(move.x, 0f, i == 2 ? move.z : 0f);
                         if (!Overlap(shifted, box[c])) continue;
                         move[i] = move[i] > 0f ? box[c].min[i] - before.max[i] : box[c].max[i] - before.min[i];
@@ -416,11 +415,8 @@ namespace UnityEngine
                     {
                         var cb = box[c];
                         if (cb.max.x <= now.min.x || cb.min.x >= now.max.x || cb.max.z <= now.min.z || cb.min.z >= now.max.z) continue;
-                        if (cb.max.y > before.center.y || cb.max.y <= top) continue;
-                        if (own.Contains(c) || Ignored(own, c)) continue;
-                        var other = c.attachedRigidbody;
-                        if (other != null && !other.isKinematic) continue;
-                        if (cb.max.y > top) top = cb.max.y;
+                        if (cb.max.y > before.center.y || cb.max.y <= top || !StaticOther(own, c)) continue;
+                        top = cb.max.y;
                     }
                     if (now.min.y < top)
                     {
@@ -460,10 +456,13 @@ namespace UnityEngine
             }
         }
 
-        static bool Ignored(List<Collider> own, Collider c)
+        // A solid that is not the body's own, not ignored with it, and does not move by physics (a wall, a floor).
+        static bool StaticOther(List<Collider> own, Collider c)
         {
-            foreach (var o in own) if (ignored.Contains(Key(o, c))) return true;
-            return false;
+            var other = c.attachedRigidbody;
+            if ((other != null && !other.isKinematic) || own.Contains(c)) return false;
+            foreach (var o in own) if (ignored.Contains(Key(o, c))) return false;
+            return true;
         }
         // Overlapping by more than a centimetre on every axis: resting or sliding on a face is not.
         static bool Overlap(Bounds a, Bounds b)
