@@ -161,11 +161,11 @@ namespace IxreVia
                 particle = UnityEngine.Object.Instantiate(src.spectatedParticle, holder.transform);
                 foreach (var c in particle.GetComponentsInChildren<Component>(true))
                     if (c is MonoBehaviour) UnityEngine.Object.Destroy(c);
+                // The particle stays hidden until SetPossessed turns it on, so its scripts are gone before it wakes.
+                particle.SetActive(false);
                 particle.transform.SetParent(transform, false);
                 particle.transform.localPosition = src.transform.InverseTransformPoint(src.spectatedParticle.transform.position);
                 UnityEngine.Object.Destroy(holder);
-                // The particle stays hidden until SetPossessed turns it on.
-                particle.SetActive(false);
             }
 
             // measure the visuals, center them on the follow point and size the ball from them
@@ -199,15 +199,15 @@ namespace IxreVia
             {
                 oldConstraints = rb.constraints;
                 rb.constraints = RigidbodyConstraints.None;
+                // The originals are saved before the death head's values or the damping floors
+                // below overwrite them, and massTaken gates their restore.
+                oldMass = rb.mass; oldDrag = rb.linearDamping; oldAngularDrag = rb.angularDamping;
+                massTaken = true;
                 if (sourceBody != null)                              // weigh and resist like the death head
                 {
-                    // The originals are saved only when they are about to be overwritten, and
-                    // massTaken gates their restore.
-                    oldMass = rb.mass; oldDrag = rb.linearDamping; oldAngularDrag = rb.angularDamping;
                     rb.mass = sourceBody.mass;
                     rb.linearDamping = sourceBody.linearDamping;
                     rb.angularDamping = sourceBody.angularDamping;
-                    massTaken = true;
                 }
             }
             if (shape == null) { Plugin.Log.LogWarning("Alter Mimic: no collider to shape into the head."); return; }
@@ -253,8 +253,7 @@ namespace IxreVia
         {
             // hand back the collider and body as they were before the head took them
             if (rb != null) rb.constraints = oldConstraints;
-            // Constraints are always restored, but mass and damping only when they were taken from
-            // a source body.
+            // Constraints, mass and damping are restored whenever a body was taken.
             if (rb != null && massTaken) { rb.mass = oldMass; rb.linearDamping = oldDrag; rb.angularDamping = oldAngularDrag; }
             if (shape != null) shape.sharedMaterial = oldMaterial;
             switch (shape)
