@@ -203,7 +203,7 @@ namespace IxreVia
         }
 
         // Reads a float field, 0 when the field is missing.
-        private static float F(FieldInfo f, object o) { return f == null ? 0f : (float)f.GetValue(o); }
+        private static float ReadFloat(FieldInfo f, object o) { return f == null ? 0f : (float)f.GetValue(o); }
 
         // Thrown objects that strike the hitbox hard enough damage the semibot.
         private static readonly FieldInfo RbField = AccessTools.Field(typeof(PhysGrabObjectImpactDetector), "rb");
@@ -243,14 +243,14 @@ namespace IxreVia
                 if (vel.magnitude <= 2f) return;
                 var body = RbField?.GetValue(__instance) as Rigidbody;
                 float m = body != null ? body.mass : 1f;
-                float kinetic = F(BreakForceField, __instance);
+                float kinetic = ReadFloat(BreakForceField, __instance);
                 float denom = Mathf.Max(m, 1f);
                 // Thresholds scale with mass, never below 1. Example: mass 3 and impactLevel2 of
                 // 10 need breakForce above 30 for level 2.
-                int level = kinetic > F(Level3Field, __instance) * denom ? 3
-                    : kinetic > F(Level2Field, __instance) * denom ? 2
-                    : kinetic > F(Level1Field, __instance) * denom ? 1 : 0;
-                if (level == 0 && F(ImpactForceField, __instance) <= 20f) return;
+                int level = kinetic > ReadFloat(Level3Field, __instance) * denom ? 3
+                    : kinetic > ReadFloat(Level2Field, __instance) * denom ? 2
+                    : kinetic > ReadFloat(Level1Field, __instance) * denom ? 1 : 0;
+                if (level == 0 && ReadFloat(ImpactForceField, __instance) <= 20f) return;
                 // Level 2 at mass 3 gives 30. Level 0 that passed the impactForce check still
                 // deals 1.
                 int amount = Mathf.Max(1, Mathf.RoundToInt(10f * level * m * 0.5f));

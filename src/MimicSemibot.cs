@@ -140,7 +140,7 @@ namespace IxreVia
             if (pc == null) { return; }
             walkSpeed = pc.MoveSpeed;
             int upgrade = 0;
-            string steamId = SemibotRig.F<string>(look, "steamID");
+            string steamId = SemibotRig.Get<string>(look, "steamID");
             if (!string.IsNullOrEmpty(steamId)
                 && StatsManager.instance != null && StatsManager.instance.playerUpgradeSpeed != null)
             {
@@ -1027,8 +1027,8 @@ namespace IxreVia
         {
             float range = MimicGun.Range;
             Vector3 end = from + dir * range;
-            bool based = false;
-            bool blast = false;
+            bool hit = false;
+            bool surface = false;
             string what = "nothing";
             // Enemy is added so other enemies stop pellets too.
             int mask = SemiFunc.LayerMaskGetVisionObstruct() | LayerMask.GetMask("Enemy");
@@ -1043,18 +1043,18 @@ namespace IxreVia
                 // Nor what it carries.
                 if (Rig.Held != null && h.collider.transform.IsChildOf(Rig.Held.transform)) { continue; }
                 end = h.point;
-                based = true;
+                hit = true;
 
                 PlayerAvatar player = h.collider.GetComponentInParent<PlayerAvatar>();
                 bool enemy = h.collider.GetComponentInParent<EnemyRigidbody>() != null;
                 // The surface flag is set only for level geometry, never for a player or an enemy.
-                blast = player == null && h.collider.GetComponentInParent<PlayerController>() == null && !enemy;
+                surface = player == null && h.collider.GetComponentInParent<PlayerController>() == null && !enemy;
                 what = player != null ? R.Name(player) : enemy ? "an enemy" : h.collider.name;
                 break;
             }
-            Fire(end, based, blast, damage, effects);
+            Fire(end, hit, surface, damage, effects);
             // The host shows its own shot first, then tells the others.
-            Owner.SendOthers("MimicBotShotRPC", end, based, blast, damage, effects);
+            Owner.SendOthers("MimicBotShotRPC", end, hit, surface, damage, effects);
             return what;
         }
 

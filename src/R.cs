@@ -18,7 +18,7 @@ namespace IxreVia
         private static readonly FieldInfo HealthDead = AccessTools.Field(typeof(EnemyHealth), "dead");
         private static readonly FieldInfo HealthDeadImpulse = AccessTools.Field(typeof(EnemyHealth), "deadImpulse");
         private static readonly FieldInfo TumbleOf = AccessTools.Field(typeof(PlayerAvatar), "tumble");
-        private static readonly FieldInfo IsTumblingF = AccessTools.Field(typeof(PlayerTumble), "isTumbling");
+        private static readonly FieldInfo IsTumbling = AccessTools.Field(typeof(PlayerTumble), "isTumbling");
 
         /// <summary>
         /// This is false when the field or object is null. It throws if the field is not a bool.
@@ -68,7 +68,7 @@ namespace IxreVia
         {
             at = Vector3.zero;
             var t = p != null && TumbleOf != null ? TumbleOf.GetValue(p) as PlayerTumble : null;
-            if (t == null || !Flag(IsTumblingF, t)) return false;
+            if (t == null || !Flag(IsTumbling, t)) return false;
             at = t.transform.position; return true;
         }
         internal static Vector3 Eyes(PlayerAvatar p)

@@ -18,7 +18,7 @@ namespace IxreVia
     ///
     /// The copy is fixed up to the body in LateUpdate.
     /// </summary>
-    class SemibotRig : UnityEngine.MonoBehaviour
+    class SemibotRig : MonoBehaviour
     {
         internal static readonly List<SemibotRig> All = new List<SemibotRig>();
 
@@ -71,7 +71,7 @@ namespace IxreVia
         static readonly MethodInfo EyesStart = AccessTools.Method(typeof(PlayerEyes), "Start");
         static readonly MethodInfo EyesUpdate = AccessTools.Method(typeof(PlayerEyes), "Update");
         static readonly FieldInfo EyesTalker = AccessTools.Field(typeof(PlayerEyes), "currentTalker");
-        static readonly FieldInfo VoiceChatF = AccessTools.Field(typeof(PlayerAvatar), "voiceChat");
+        static readonly FieldInfo VoiceChatField = AccessTools.Field(typeof(PlayerAvatar), "voiceChat");
         static readonly FieldInfo GrabberOverrideTimer = AccessTools.Field(typeof(PlayerAvatarRightArm), "grabberPoseOverrideTimer");
         static readonly FieldInfo ArmPoseNew = AccessTools.Field(typeof(PlayerAvatarRightArm), "poseNew");
         /// The copy's flashlight: the one in the copied visuals, or, when they have none, a copy of the player's.
@@ -109,7 +109,7 @@ namespace IxreVia
                 }
                 // A talker without voice chat is let go of before the game's Update runs.
                 if (EyesTalker?.GetValue(Eyes) is PlayerAvatar talker && talker != null
-                    && !(VoiceChatF?.GetValue(talker) is UnityEngine.Object vc && vc != null))
+                    && !(VoiceChatField?.GetValue(talker) is UnityEngine.Object vc && vc != null))
                 {
                     if (!talkerWarned)
                     {
@@ -141,7 +141,7 @@ namespace IxreVia
             foreach (var p in GameDirector.instance.PlayerList)
             {
                 if (p == null) { parts.Add("(null)"); continue; }
-                var v = VoiceChatF?.GetValue(p);
+                var v = VoiceChatField?.GetValue(p);
                 parts.Add("'" + p.name + "' " + R.Name(p) + " voice " + (v is UnityEngine.Object o && o != null ? "yes" : "NO"));
             }
             return string.Join("; ", parts);
@@ -414,7 +414,7 @@ namespace IxreVia
                 var pose = ArmPoseNew != null ? ArmPoseNew.GetValue(RightArm) : null;
                 bool relaxed = pose is Vector3 p && p == RightArm.basePose;
                 R.Info("Semibot: 0.6 s after letting go: arm pose " + (relaxed ? "resting" : pose is Vector3 g ? (g == RightArm.grabberPose ? "STILL GRABBING" : g.ToString()) : "?")
-                       + ", beam " + (F<object>(grabber, "physGrabBeamActive") is bool on && on ? "ON" : "off")
+                       + ", beam " + (Get<object>(grabber, "physGrabBeamActive") is bool on && on ? "ON" : "off")
                        + ", 'Grabbing' " + (a != null ? Bool(a, "Grabbing") : "?") + ", override timer " + (GrabberOverrideTimer != null ? GrabberOverrideTimer.GetValue(RightArm) : "?") + ".");
             }
             if (jumpLogAt > 0f && Time.time >= jumpLogAt && a != null)
@@ -450,7 +450,7 @@ namespace IxreVia
             // The pull speed is 6 per metre of offset, capped at 3.5 m/s. An offset of 0.3 m gives
             // 1.8 m/s, and 1 m gives 6, which is capped to 3.5.
             var want = Vector3.ClampMagnitude((pullerPoint.position - body.worldCenterOfMass) * 6f, 3.5f);
-            body.linearVelocity = Vector3.Lerp(body.linearVelocity, want, CurlMin);
+            body.linearVelocity = Vector3.Lerp(body.linearVelocity, want, 0.25f);
             // Spin loses 15% each physics tick while held.
             body.angularVelocity = body.angularVelocity * 0.85f;
         }
@@ -562,9 +562,9 @@ namespace IxreVia
             transform.position = Feet;
             eye = new GameObject("Semibot Eye").transform;
             eye.SetParent(transform, false);
-            var body = source.PlayerVisionTarget != null ? source.PlayerVisionTarget.VisionTransform : null;
-            if (body != null)
-                eyeHeight = Mathf.Clamp(body.position.y - source.transform.position.y, 0.8f, 2f);
+            var sourceEye = source.PlayerVisionTarget != null ? source.PlayerVisionTarget.VisionTransform : null;
+            if (sourceEye != null)
+                eyeHeight = Mathf.Clamp(sourceEye.position.y - source.transform.position.y, 0.8f, 2f);
 
             grabPoint = new GameObject("Semibot Grab Point").transform;
             grabPoint.SetParent(transform, false);
@@ -599,7 +599,7 @@ namespace IxreVia
             puppet.healthGrab = healthGrab;
 
             tumbleFollow = new GameObject("Semibot Tumble Follow").transform;   // where the curled body is
-            var prefabTumble = F<PlayerTumble>(source, "tumble");      // its offset on the player, for placement
+            var prefabTumble = Get<PlayerTumble>(source, "tumble");      // its offset on the player, for placement
             var followLocal = Vector3.zero;
             var followRot = Quaternion.identity;
             if (prefabTumble != null && prefabTumble.followPosition != null)
@@ -639,17 +639,17 @@ namespace IxreVia
             Set(puppet, "tumble", tumble);
             Set(puppet, "isLocal", false);
             Set(puppet, "isDisabled", false);
-            Set(puppet, "steamID", F<string>(source, "steamID") ?? "");
+            Set(puppet, "steamID", Get<string>(source, "steamID") ?? "");
             Set(puppet, "investigateTimer", 999f);
 
             // ---- the visuals, copied and adapted -----------------------------------------
-            var srcVisuals0 = source.playerAvatarVisuals;
+            var sourceVisuals = source.playerAvatarVisuals;
             // The copy is instantiated under an inactive parent, so its Awake and OnEnable wait
             // until stripping and rebinding are done. The DestroyImmediate below makes sure
             // stripped components never wake.
             var staging = new GameObject("Semibot (building)");    // inactive: the copy's Awake waits
             staging.SetActive(false);
-            visualsRoot = UnityEngine.Object.Instantiate(srcVisuals0.gameObject, staging.transform);
+            visualsRoot = UnityEngine.Object.Instantiate(sourceVisuals.gameObject, staging.transform);
             visualsRoot.name = "Semibot Visuals";
             visualsRoot.AddComponent<SemibotTag>().Rig = this;
 
@@ -687,7 +687,7 @@ namespace IxreVia
 
             // Runtime references the copy lacks are copied from the player's scripts, pointed at
             // the copy's twins, before the remaining refs are rebound to the stand-ins.
-            int copiedRuntimeRefs = CopyRuntimeFields(srcVisuals0.transform, visualsRoot.transform, source.transform);
+            int copiedRuntimeRefs = CopyRuntimeFields(sourceVisuals.transform, visualsRoot.transform, source.transform);
 
             int redirected = 0;
             Transform bodyRoot = source.transform;
@@ -716,21 +716,21 @@ namespace IxreVia
 
                         // A transform under the player's visuals: its twin under the copy.
                         if (f.FieldType == typeof(Transform)
-                            && f.GetValue(c) is Transform t && t != null && t.IsChildOf(srcVisuals0.transform) && !t.IsChildOf(visualsRoot.transform)
-                            && PathIn(srcVisuals0.transform, t) is string tp
+                            && f.GetValue(c) is Transform t && t != null && t.IsChildOf(sourceVisuals.transform) && !t.IsChildOf(visualsRoot.transform)
+                            && PathIn(sourceVisuals.transform, t) is string tp
                             && (tp.Length == 0 ? visualsRoot.transform : visualsRoot.transform.Find(tp)) is Transform rt)
                         { f.SetValue(c, rt); redirected++; continue; }
                         // A transform elsewhere on the player: a stand-in riding the copy at the same offset.
                         if (f.FieldType == typeof(Transform)
-                            && f.GetValue(c) is Transform f2 && f2 != null && !f2.IsChildOf(visualsRoot.transform) && f2.IsChildOf(bodyRoot))
+                            && f.GetValue(c) is Transform onPlayer && onPlayer != null && !onPlayer.IsChildOf(visualsRoot.transform) && onPlayer.IsChildOf(bodyRoot))
                         {
                             // Each such field gets its own rider. Two fields pointing at the same
                             // player transform end up with two riders at the same offset from the
                             // rig.
-                            var rider = new GameObject("Semibot (" + f2.name + ")").transform;
+                            var rider = new GameObject("Semibot (" + onPlayer.name + ")").transform;
                             rider.SetParent(transform, false);
-                            rider.localPosition = bodyRoot.InverseTransformPoint(f2.position);
-                            rider.localRotation = Quaternion.Inverse(bodyRoot.rotation) * f2.rotation;
+                            rider.localPosition = bodyRoot.InverseTransformPoint(onPlayer.position);
+                            rider.localRotation = Quaternion.Inverse(bodyRoot.rotation) * onPlayer.rotation;
                             f.SetValue(c, rider);
                             redirected++;
                         }
@@ -918,8 +918,8 @@ namespace IxreVia
             // Components are matched by their index among same-type components on the same object.
             // The second AudioSource on a node maps to the second AudioSource on its twin.
             var src = t.GetComponents(o.GetType()); var dst = u.GetComponents(o.GetType());
-            var i2 = Array.IndexOf(src, o);
-            return (i2 >= 0 && i2 < dst.Length) ? dst[i2] : null;
+            var index = Array.IndexOf(src, o);
+            return (index >= 0 && index < dst.Length) ? dst[index] : null;
         }
 
         /// The path of a transform below a root, '/'-joined; "" when it is the root itself.
@@ -1035,7 +1035,7 @@ namespace IxreVia
             try { f.SetValue(o, value); }
             catch (Exception e) { if (warned.Add(o.GetType().Name + "." + name)) Plugin.Log.LogWarning("Semibot: setting " + o.GetType().Name + "." + name + " failed: " + e.Message); }
         }
-        internal static T F<T>(object o, string name) where T : class
+        internal static T Get<T>(object o, string name) where T : class
         {
             if (o == null) return null;
             var f = Field(o.GetType(), name);
