@@ -568,9 +568,7 @@ namespace IxreVia
             PlayerAvatar near = others[UnityEngine.Random.Range(0, others.Count)];
 
             // it only appears where nobody can see it
-            Vector3 spot;
-            bool found = HiddenSpotNear(near, out spot);
-            if (!found)
+            if (!HiddenSpotNear(near, out Vector3 spot))
             {
                 R.Info("Alter Mimic: no spot out of sight near " + R.Name(near) + "; roaming again.");
                 ResetHost();
@@ -776,7 +774,7 @@ namespace IxreVia
                 // the blast at t+3. An empty word list explodes on the first tick.
                 if (countdownIndex < words.Length)
                 {
-                    Send("MimicSayRPC", args: new object[] { words[countdownIndex] });
+                    Send("MimicSayRPC", new object[] { words[countdownIndex] });
                     countdownIndex++;
                     countdownNext = Time.time + Settings.CountdownGap.Value;
                 }
@@ -797,7 +795,7 @@ namespace IxreVia
                 if (!possessed)
                 {
                     possessed = true;
-                    Send("MimicPossessRPC", args: new object[] { true });
+                    Send("MimicPossessRPC", new object[] { true });
                 }
                 charging = false;
                 R.Info("Alter Mimic: grabbed while armed; counting down ("
@@ -853,7 +851,7 @@ namespace IxreVia
                 nextEpisode = Time.time + Settings.HeadPossessWait.Value;
                 R.Info(string.Format("Alter Mimic: goes still (next time in {0:0} s, once someone can see it).",
                                      Settings.HeadPossessWait.Value));
-                Send("MimicPossessRPC", args: new object[] { false });
+                Send("MimicPossessRPC", new object[] { false });
                 return;
             }
 
@@ -874,7 +872,7 @@ namespace IxreVia
                 if (line.Length > 0)
                 {
                     R.Info("Alter Mimic: says \"" + line + "\".");
-                    Send("MimicSayRPC", args: new object[] { line });
+                    Send("MimicSayRPC", new object[] { line });
                 }
             }
             else
@@ -899,7 +897,7 @@ namespace IxreVia
                     chargeTime = UnityEngine.Random.Range(Settings.ChargeMin.Value, Mathf.Max(Settings.ChargeMin.Value, Settings.ChargeMax.Value));
                     charging = true;
                     episodeNext = Time.time + chargeTime;
-                    Send("MimicChargeRPC", args: new object[] { chargeTime });
+                    Send("MimicChargeRPC", new object[] { chargeTime });
                 }
                 else
                 {
@@ -909,20 +907,19 @@ namespace IxreVia
                     episodeNext = Time.time + UnityEngine.Random.Range(0.6f, 1f);
                     Vector2 dir = UnityEngine.Random.insideUnitCircle.normalized;
                     Vector3 forward = new Vector3(dir.x, 0f, dir.y);
-                    float charged = chargeTime;
                     // This is a velocity change, so mass doesn't matter. For example, a 0.5 s
                     // charge with HopSpeedPerCharge 4, HopUpward 2 and HopUpwardPerCharge 3 gives
                     // 2 m/s sideways and 3.5 m/s up.
-                    rb.AddForce(forward * Settings.HopSpeedPerCharge.Value * charged
-                                + Vector3.up * (Settings.HopUpward.Value + Settings.HopUpwardPerCharge.Value * charged),
+                    rb.AddForce(forward * Settings.HopSpeedPerCharge.Value * chargeTime
+                                + Vector3.up * (Settings.HopUpward.Value + Settings.HopUpwardPerCharge.Value * chargeTime),
                                 ForceMode.VelocityChange);
                     Vector3 spin = Vector3.Cross(Vector3.up, forward);
                     // The spin axis lies across the hop direction, at 3 + 4 × charge, which is 5
                     // for a 0.5 s charge.
-                    rb.AddTorque(spin * (3f + 4f * charged), ForceMode.VelocityChange);
-                    R.Info(string.Format("Alter Mimic: jumps after a {0:0.##} s charge.", charged));
+                    rb.AddTorque(spin * (3f + 4f * chargeTime), ForceMode.VelocityChange);
+                    R.Info(string.Format("Alter Mimic: jumps after a {0:0.##} s charge.", chargeTime));
                     // Charges of 0.7 s or more count as a long jump on clients.
-                    Send("MimicHopRPC", args: new object[] { charged >= 0.7f });
+                    Send("MimicHopRPC", new object[] { chargeTime >= 0.7f });
                 }
             }
         }
@@ -970,18 +967,17 @@ namespace IxreVia
                 nextInsideCheck = Time.time + 0.25f;
                 insideKind = InsideKind(BodyPos);
             }
-            int inside = insideKind;
             // Leaving the cart or extraction point resets the arming timer and the pulse schedule
             // and stops the vibration. armed itself stays set, and only a new head latch clears
             // it.
-            if (inside == 0)
+            if (insideKind == 0)
             {
                 nextPulse = 0f;
                 insideSince = -1f;
                 if (vibrating)
                 {
                     vibrating = false;
-                    Send("MimicArmRPC", args: new object[] { false });
+                    Send("MimicArmRPC", new object[] { false });
                 }
                 return;
             }
@@ -998,12 +994,12 @@ namespace IxreVia
                 {
                     insideSince = Time.time;
                     R.Info(string.Format("Alter Mimic: left in {0}; arms in {1:0.#} s if nobody picks it up.",
-                                         inside == 1 ? "a cart" : "an extraction point", Settings.ArmSeconds.Value));
+                                         insideKind == 1 ? "a cart" : "an extraction point", Settings.ArmSeconds.Value));
                 }
                 if (Time.time - insideSince < Settings.ArmSeconds.Value) return;
                 armed = true;
                 nextPulse = 0f;
-                R.Info("Alter Mimic: armed in " + (inside == 1 ? "a cart" : "an extraction point")
+                R.Info("Alter Mimic: armed in " + (insideKind == 1 ? "a cart" : "an extraction point")
                        + " (pulses; grabbing it now starts the countdown).");
             }
 
@@ -1014,16 +1010,16 @@ namespace IxreVia
             if (!vibrating && Time.time >= nextPulse - 1f)
             {
                 vibrating = true;
-                Send("MimicArmRPC", args: new object[] { true });
+                Send("MimicArmRPC", new object[] { true });
             }
             if (Time.time >= nextPulse)
             {
                 nextPulse = Time.time + Settings.ShockwavePulseSeconds.Value;
-                float radius = inside == 1 ? Settings.ShockwaveRadiusCart.Value : Settings.ShockwaveRadiusExtraction.Value;
+                float radius = insideKind == 1 ? Settings.ShockwaveRadiusCart.Value : Settings.ShockwaveRadiusExtraction.Value;
                 Shockwave(BodyPos, radius);
-                Send("MimicPulseRPC", args: new object[] { BodyPos, radius });
+                Send("MimicPulseRPC", new object[] { BodyPos, radius });
                 vibrating = false;
-                Send("MimicArmRPC", args: new object[] { false });
+                Send("MimicArmRPC", new object[] { false });
             }
         }
 

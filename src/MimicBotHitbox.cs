@@ -106,8 +106,6 @@ namespace IxreVia
             // Resync on first use, and again when nothing has been tracked for 600 frames.
             if (primedFrame < 0 || (active.Count == 0 && Time.frameCount - primedFrame > 600))
             {
-                // Resync from the scene on first use and after 600 frames with
-                // nothing tracked.
                 foreach (var hurt in Object.FindObjectsByType<HurtCollider>(FindObjectsSortMode.None))
                     if (hurt.isActiveAndEnabled) active.Add(hurt);
                 primedFrame = Time.frameCount;

@@ -8,7 +8,7 @@ namespace IxreVia
     // Alter Mimic's possession form: a copy of the possessed teammate's death head, with its legs, spectated eye colors,
     // particle, voice and sounds. The ball it rolls on is the follow object's own collider, reshaped to the head's size and
     // restored when the head is destroyed. Anything missing falls back to a primitive stand-in.
-    internal class MimicHead : UnityEngine.MonoBehaviour
+    internal class MimicHead : MonoBehaviour
     {
         private readonly List<Renderer> eyes = new List<Renderer>();
         private readonly List<Renderer> pupils = new List<Renderer>();
@@ -52,8 +52,8 @@ namespace IxreVia
         private TTSVoice voice;
         private SemiWorldText words;
         private bool voiceTried;
-        private static readonly int OverlayAmount = UnityEngine.Shader.PropertyToID("_ColorOverlayAmount");
-        private static readonly int OverlayColor = UnityEngine.Shader.PropertyToID("_ColorOverlay");
+        private static readonly int OverlayAmount = Shader.PropertyToID("_ColorOverlayAmount");
+        private static readonly int OverlayColor = Shader.PropertyToID("_ColorOverlay");
         private static readonly FieldInfo VoiceChatField = AccessTools.Field(typeof(PlayerAvatar), "voiceChat");
         private static readonly FieldInfo DeathSeenTimer = AccessTools.Field(typeof(PlayerController), "deathSeenTimer");
         private static readonly FieldInfo SeenSoundField = AccessTools.Field(typeof(PlayerDeathHead), "seenSound");
@@ -211,7 +211,7 @@ namespace IxreVia
                 }
             }
             if (shape == null) { Plugin.Log.LogWarning("Alter Mimic: no collider to shape into the head."); return; }
-            var anchor = (Vector3)shape.transform.InverseTransformPoint(follow.position);   // head center in the ball's own frame
+            var anchor = shape.transform.InverseTransformPoint(follow.position);   // head center in the ball's own frame
             // Only the x scale is read, so the ball's transform is taken as uniformly scaled. A
             // 0.18 m radius under scale 2 becomes a local radius of 0.09.
             var invScale = 1f / Mathf.Max(0.001f, shape.transform.lossyScale.x);            // world radius → ball's local (uniform)
@@ -362,12 +362,12 @@ namespace IxreVia
             var sq = 0f;
             if (chargeLeft > 0f)
             {
-                chargeLeft -= UnityEngine.Time.deltaTime;
+                chargeLeft -= Time.deltaTime;
                 var t = 1f - Mathf.Clamp01(chargeLeft / chargeTotal);   // 0 → 1 over the wind-up
                 // The sine term adds a trembling that grows with the wind-up, up to ±0.015.
-                sq = Mathf.SmoothStep(0f, 1f, t) * 0.3f + Mathf.Sin(UnityEngine.Time.time * 60f) * 0.015f * t;
+                sq = Mathf.SmoothStep(0f, 1f, t) * 0.3f + Mathf.Sin(Time.time * 60f) * 0.015f * t;
             }
-            else if (stretch > 0f) { stretch = Mathf.Max(0f, stretch - UnityEngine.Time.deltaTime * 5f); sq = -0.18f * stretch; }
+            else if (stretch > 0f) { stretch = Mathf.Max(0f, stretch - Time.deltaTime * 5f); sq = -0.18f * stretch; }
             // A positive sq squashes: y shrinks by sq while x and z grow by half of it. At a full
             // charge (0.3) y is 0.7 and x/z are 1.15. Right after a hop (−0.18) y is 1.18 and x/z
             // are 0.91.
@@ -375,7 +375,7 @@ namespace IxreVia
             // The jitter is re-randomized every frame, up to 15% of the radius and 12° per axis.
             // SetArmed(false) puts back the rest pose, which LateUpdate stops overwriting.
             if (armed)
-                { model.localPosition = modelPos + UnityEngine.Random.insideUnitSphere * (Radius * 0.15f); model.localRotation = modelRot * UnityEngine.Quaternion.Euler(UnityEngine.Random.insideUnitSphere * 12f); }
+                { model.localPosition = modelPos + Random.insideUnitSphere * (Radius * 0.15f); model.localRotation = modelRot * Quaternion.Euler(Random.insideUnitSphere * 12f); }
         }
 
         private void MakeVoice(PlayerAvatar who)
@@ -501,13 +501,13 @@ namespace IxreVia
         {
             // The overrides are re-applied every frame because each one only lasts briefly. An
             // exception ends the effect at once.
-            seenEffect -= UnityEngine.Time.deltaTime;
+            seenEffect -= Time.deltaTime;
             try
             {
                 if (CameraZoom.Instance != null) CameraZoom.Instance.OverrideZoomSet(75f, 0.1f, 0.25f, 0.25f, gameObject, 150);
                 if (PostProcessing.Instance != null)
                 {
-                    PostProcessing.Instance.VignetteOverride(UnityEngine.Color.black, 0.4f, 1f, 1f, 0.5f, 0.1f, gameObject, 999);
+                    PostProcessing.Instance.VignetteOverride(Color.black, 0.4f, 1f, 1f, 0.5f, 0.1f, gameObject, 999);
                     PostProcessing.Instance.SaturationOverride(-50f, 1f, 0.5f, 0.1f, gameObject, 999);
                     PostProcessing.Instance.ContrastOverride(5f, 1f, 0.5f, 0.1f, gameObject, 999);
                 }
@@ -515,8 +515,8 @@ namespace IxreVia
                 {
                     // The shake is scaled by deltaTime, so its total over the 2 s does not depend
                     // on frame rate.
-                    GameDirector.instance.CameraImpact.Shake(10f * UnityEngine.Time.deltaTime, 0.1f);
-                    GameDirector.instance.CameraShake.Shake(10f * UnityEngine.Time.deltaTime, 1f);
+                    GameDirector.instance.CameraImpact.Shake(10f * Time.deltaTime, 0.1f);
+                    GameDirector.instance.CameraShake.Shake(10f * Time.deltaTime, 1f);
                 }
             }
             catch (System.Exception e) { Plugin.Log.LogWarning($"Alter Mimic: the 'seen' effect failed: {e}"); seenEffect = 0f; }

@@ -358,7 +358,7 @@ namespace IxreVia
             greet = near;
             // Without health it starts at -1, and HurtCheck then takes its first reading as the
             // baseline instead of a hit.
-            lastHp = Owner != null && Owner.Health != null ? (int)R.GetHealth(Owner.Health) : -1;
+            lastHp = Owner != null && Owner.Health != null ? R.GetHealth(Owner.Health) : -1;
             SetState(State.Approach);
         }
 
@@ -580,7 +580,7 @@ namespace IxreVia
         private void HurtCheck()
         {
             if (Owner == null || Owner.Health == null) { return; }
-            int hp = (int)R.GetHealth(Owner.Health);
+            int hp = R.GetHealth(Owner.Health);
             if (lastHp < 0) { lastHp = hp; return; }
             // Equal or higher health (healing) only moves the baseline.
             if (hp >= lastHp) { lastHp = hp; return; }
@@ -1012,8 +1012,7 @@ namespace IxreVia
                     pelletDir = Quaternion.AngleAxis(Random.Range(0f, scatter * 0.5f), axis) * dir;
                 }
                 // Effects on the first pellet only.
-                string hit = Pellet(muzzle, pelletDir, damage, i == 0);
-                hits.Add(hit);
+                hits.Add(Pellet(muzzle, pelletDir, damage, i == 0));
             }
             shotsLeft--;
             // 0.8 s after the last shot before it runs.

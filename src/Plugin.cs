@@ -34,7 +34,7 @@ namespace IxreVia
             MimicFx.Warm();
             MimicDebug.Create();
             SemibotAnimTest.Create();
-            Log.LogInfo("IxreVia 1.0.0 loaded.");
+            Log.LogInfo($"{Name} {Version} loaded.");
         }
     }
 }

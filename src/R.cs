@@ -57,7 +57,7 @@ namespace IxreVia
         }
         internal static bool EnemyDead(EnemyHealth h) { return Flag(HealthDead, h); }
         internal static bool EnemyDying(EnemyHealth h) { return Flag(HealthDeadImpulse, h); }
-        internal static float GetHealth(EnemyHealth h)
+        internal static int GetHealth(EnemyHealth h)
         {
             // A null enemy or a field that failed to resolve reads as 0 health.
             return h != null && HealthCurrent != null ? (int)HealthCurrent.GetValue(h) : 0;
